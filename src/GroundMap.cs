@@ -1,0 +1,14 @@
+using System.Windows.Markup;
+
+namespace OSM2Airport
+{
+    /// <summary>
+    /// Holds no data or behaviour; its constructor does nothing.
+    /// </summary>
+    public class GroundMap
+    {
+        public GroundMap()
+        {
+        }
+    }
+}
