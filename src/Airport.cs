@@ -99,8 +99,8 @@ namespace OSM2Airport
 		{
 			GetRunways();
 			CalculateRoads();
-			GetTerminals();
             GetGates();
+			GetTerminals();
         }
 
 		private void GetRunways()
@@ -170,7 +170,8 @@ namespace OSM2Airport
 
 		private void CalculateRoads()
 		{
-
+			foreach (Road rd in roads)
+				rd.Calculate();
 		}
 
 		private void GetTerminals()

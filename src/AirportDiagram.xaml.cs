@@ -396,14 +396,13 @@ namespace OSM2Airport
             double xs = (Width - 40) / ExtentX;
             double ys = (Height - 80) / ExtentZ;
             double s = xs < ys ? xs : ys;
-            // The diagram is fitted to the limiting axis and centred on the other axis. The
-            // centring line still uses the old Scale, because Scale is assigned last.
+            // The diagram is fitted to the limiting axis and centred on the other axis.
+            Scale = s;
             OffsetX = 0; OffsetY = 0;
             if (s == xs)
                 OffsetY = (Height - 20) / 2 - Scale * shiftY;
             else
                 OffsetX = Width / 2 - Scale * shiftX;
-            Scale = s;
         }
 
         private void Me_Closing(object? sender, CancelEventArgs e)

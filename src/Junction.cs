@@ -36,9 +36,10 @@ namespace OSM2Airport
                 if (move != null)
                 {
                     // The move is stored as a new node under this road, and the knot is pointed at
-                    // it; the old node is left in place.
+                    // it; the road leaves the old node.
                     var newPos = Pos.Add(move.X, move.Y, Road);
                     r.knots[(int)knotIdx].pos = Pos.Nodes[newPos];
+                    Pos.Drop(this.Node.id, Road);
                 }
                 if (extend != null)
                     r.AddKnot(new Knot() { pos = new Pos { x = extend.X, z = extend.Y } }, knotIdx == 0 ? 0 : -1);

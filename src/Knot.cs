@@ -7,6 +7,8 @@ namespace OSM2Airport
 {
     public class Knot: INotifyPropertyChanged
     {
+        public enum GateTypes { Holding = 2 }
+
         [JsonIgnore]
         int? _gatetype;
         [JsonIgnore]

@@ -316,13 +316,12 @@ public class Way : IElement
     public Road.RoadTypes RoadType { get; set; } = Road.RoadTypes.Unclassified;
 
     /// <summary>
-    /// One angle per segment except the last: a way of n nodes yields n-2 angles, so a two-node way
-    /// yields none.
+    /// One angle per segment: a way of n nodes yields n-1 angles.
     /// </summary>
     internal void Calculate(OSM osm)
     {
         angles.Clear();
-        for (int i = 0; i < nodes.Count -2; i++)
+        for (int i = 0; i < nodes.Count - 1; i++)
         {
             angles.Add(Math.Atan2(osm.Nodes[nodes[i]].pos.z - osm.Nodes[nodes[i + 1]].pos.z, osm.Nodes[nodes[i + 1]].pos.x - osm.Nodes[nodes[i]].pos.x));
         }
@@ -342,8 +341,8 @@ public class Way : IElement
             foreach (string key in tags.Keys)
                 splitWay.tags.Add(key, tags[key]);
 
-        // The shared node is the only one given a reference to the new way; the moved nodes keep
-        // this way in their references.
+        // Every node of the new way gets a reference to it; the moved nodes lose this way's
+        // reference.
         splitWay.nodes.Add(nodes[bad]);
         while (bad + 1 < nodes.Count)
         {
@@ -352,7 +351,12 @@ public class Way : IElement
         }
         splitWay.Calculate(json);
         this.Calculate(json);
-        json.Nodes[nodes[bad]].references.Add(splitWay);
+        foreach (ulong nid in splitWay.nodes)
+        {
+            json.Nodes[nid].references.Add(splitWay);
+            if (!nodes.Contains(nid))
+                json.Nodes[nid].references.Remove(this);
+        }
 
         // now can add full element to json structure
         json.Ways.Add(splitWay.id, splitWay);
@@ -361,7 +365,7 @@ public class Way : IElement
     internal int TestForAcuteTurn()
     {
         int result = 0;
-        for (int i = 0; i < angles.Count - 2; i++)
+        for (int i = 0; i < angles.Count - 1; i++)
         {
             // Turn as a fraction of pi; values between 0.5 and 1.5 mean a change over 90 degrees,
             // e.g. 0 to 2.0 rad gives 0.64.

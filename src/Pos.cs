@@ -77,8 +77,8 @@ public class Pos
                 {
                     Runway? runway1 = Airport.GetAirport()?.Runways.Where(o => o.Road == Road.Roads[this.References[0]]).SingleOrDefault();
                     Runway? runway2 = Airport.GetAirport()?.Runways.Where(o => o.Road == Road.Roads[this.References[1]]).SingleOrDefault();
-                    if (runway1 == null && runway2 == null)
-                        return runway1 == runway2?.Reciprocal;
+                    if (runway1 != null && runway2 != null)
+                        return runway1 != runway2.Reciprocal;
                     else
                         return true;
                 }

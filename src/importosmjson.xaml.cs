@@ -176,10 +176,9 @@ namespace OSM2Airport
                         // Analyse already requires one containing a slash.
                         string[] refs = runway.tags.ContainsKey("ref")?runway.tags["ref"].Split("/"):new string[] { "", "" };
                         double width = 46.0;
-                        // When the width tag does not parse, TryParse sets the width to 0, not to
-                        // the 46 m default.
-                        if (runway.tags.ContainsKey("width"))
-                            double.TryParse(runway.tags["width"], out width);
+                        // A width tag that does not parse keeps the 46 m default.
+                        if (runway.tags.ContainsKey("width") && !double.TryParse(runway.tags["width"], out width))
+                            width = 46.0;
 
                         // One mapped runway becomes two roads, one for each end, named after the
                         // two halves of the ref, for example "09/27" gives "09" and "27".
