@@ -221,7 +221,6 @@ namespace OSM2Airport
         /// </summary>
         public void AddKnot(Knot knot, int index)
         {
-            knot.road = this;
             if (index < 0)
                 knots.Add(knot);
             else

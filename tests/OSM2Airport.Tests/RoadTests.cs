@@ -31,31 +31,21 @@ namespace OSM2Airport.Tests
         public void Calculate_SetsHeadingsLengthsAndConnections()
         {
             // Northward first: Atan2 gives -π/2, which comes out as 3π/2.
-            Road road = MakeRoad(1, Road.RoadTypes.Taxiway, (0, 0), (0, 10), (30, 10));
-            Road other = MakeRoad(2, Road.RoadTypes.Taxiway, (30, 10), (30, 50));
+            Road road = MakeRoad(1, Road.RoadTypes.Taxiway, (0, 0), (0, 10), (-30, 10));
+            Road other = MakeRoad(2, Road.RoadTypes.Taxiway, (-30, 10), (-30, 50));
 
             road.Calculate();
+            new Road().Calculate();
 
             Assert.Equal(3 * Math.PI / 2, road.knots[0].angle_out, 9);
             Assert.Equal(10, road.knots[0].length_out, 9);
-            Assert.Equal(0, road.knots[1].angle_out, 9);
+            Assert.Equal(Math.PI, road.knots[1].angle_out, 9);
             Assert.Equal(30, road.knots[1].length_out, 9);
-            Assert.Equal(0, road.knots[2].angle_out, 9);
+            Assert.Equal(Math.PI, road.knots[2].angle_out, 9);
             Assert.Equal(0, road.knots[2].length_out);
             Assert.Empty(road.knots[0].connections);
             Assert.Equal(new[] { other }, road.knots[2].connections);
             Assert.Equal(40, road.length, 9);
-        }
-
-        [Fact]
-        public void Calculate_LastKnotTakesPreviousHeading()
-        {
-            Road road = MakeRoad(1, Road.RoadTypes.Taxiway, (0, 0), (-10, 0));
-
-            road.Calculate();
-
-            Assert.Equal(Math.PI, road.knots[1].angle_out, 9);
-            new Road().Calculate();
         }
 
         [Fact]
