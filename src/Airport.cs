@@ -358,10 +358,10 @@ namespace OSM2Airport
 			string s = JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions() { WriteIndented = true });
             if (s == null) return;
 			// File is only rewritten when the serialised JSON differs from the last saved or
-			// loaded state.
-			if (s.GetHashCode() != __hash)
+			// loaded state, or when it goes to another path.
+            string fp = (filepath == "" ? _filepath : filepath);
+			if (s.GetHashCode() != __hash || fp != _filepath)
 			{
-                string fp = (filepath == "" ? _filepath : filepath);
                 _filepath = fp;
 				int i = 1;
 				while (File.Exists(fp + "." + i)) i++;
@@ -371,8 +371,9 @@ namespace OSM2Airport
                 this.Changes = false;
 				SaveHash();
 			}
-			// Environment and terminals are saved even when the airport JSON is unchanged.
-			AirportEnvironment.GetEnv().Save();
+			// Environment and terminals are saved even when the airport JSON is unchanged; the
+			// environment goes beside the airport's file.
+			AirportEnvironment.GetEnv().Save(_filepath.Replace(".airport", ".airenv"));
 			Changes = false;
             _airport._folder = System.IO.Path.GetDirectoryName(_filepath);
 			if (!string.IsNullOrEmpty(_folder)) SaveTerminals();

@@ -75,12 +75,17 @@ namespace OSM2Airport
             }
         }
 
-        public void Save()
+        /// <summary>
+        /// Writes only when the JSON changed, the path differs from the last one, or no file is
+        /// there yet.
+        /// </summary>
+        public void Save(string filepath)
         {
             string jsondata = System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions() { WriteIndented = true });
             if (jsondata == null) return;
-            if (string.IsNullOrEmpty(_filepath)) return;
-            if (jsondata.GetHashCode() == __hash) return;
+            if (string.IsNullOrEmpty(filepath)) return;
+            if (jsondata.GetHashCode() == __hash && filepath == _filepath && File.Exists(filepath)) return;
+            _filepath = filepath;
             string path = _filepath;
             // Finds the first free backup slot. With .1 and .2 present, cnt becomes 3, .2 is
             // copied to .3, .1 to .2, then the current file to .1. Backups are never pruned.

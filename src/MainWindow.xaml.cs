@@ -53,6 +53,8 @@ namespace OSM2Airport
             {
                 case "New":
                     Airport.MakeNew();
+                    AirportEnvironment.GetEnv().roads.Clear();
+                    _osm = null;
                     _filepath = null;
                     Title = "OSM2Airport";
                     Redraw();
@@ -66,8 +68,10 @@ namespace OSM2Airport
                     if (!Airport.Load(open.FileName))
                     {
                         MessageBox.Show("Could not load " + open.FileName);
+                        Redraw();
                         break;
                     }
+                    _osm = null;
                     _filepath = open.FileName;
                     Redraw();
                     break;
@@ -79,9 +83,6 @@ namespace OSM2Airport
                     SaveFileDialog save = new SaveFileDialog() { Filter = "Airport|*.airport" };
                     if (save.ShowDialog() != true)
                         break;
-                    // For a file not there yet the environment is kept and only moves its path, so
-                    // aprons and buildings are saved beside the new file.
-                    AirportEnvironment.Load(save.FileName.Replace(".airport", ".airenv"));
                     _filepath = save.FileName;
                     airport.Save(_filepath);
                     break;
