@@ -250,7 +250,7 @@ namespace OSM2Airport
 
 		public static bool Load(string filepath)
 		{
-			Airport apt = null;
+			Airport apt = null, previous = _airport;
 			if (File.Exists(filepath))
 			{
 				try
@@ -261,8 +261,8 @@ namespace OSM2Airport
 					{
 						string s = tr.ReadToEnd();
 						// Parses first so malformed JSON throws before deserialisation; any
-						// exception makes Load return false.
-						JsonDocument.Parse(s);
+						// exception makes Load return false and keeps the open airport.
+						JsonDocument.Parse(s).Dispose();
 						apt = JsonSerializer.Deserialize<Airport>(s);
 						// Hash is taken right after loading so Save can tell whether anything
 						// differs from the file on disk.
@@ -287,6 +287,7 @@ namespace OSM2Airport
 				}
 				catch
 				{
+					_airport = previous;
 					return false ;
 				}
 			}

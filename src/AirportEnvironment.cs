@@ -30,16 +30,18 @@ namespace OSM2Airport
             {
                 try
                 {
+                    AirportEnvironment env = null;
                     using (TextReader ts = new StreamReader(filepath))
                     {
                         string jsondata = ts.ReadToEnd();
                         // Parsing first makes malformed JSON throw here, so the catch below turns
                         // it into a false result.
-                        JsonDocument.Parse(jsondata);
-                        _airenv = JsonSerializer.Deserialize<AirportEnvironment>(jsondata);
+                        JsonDocument.Parse(jsondata).Dispose();
+                        env = JsonSerializer.Deserialize<AirportEnvironment>(jsondata);
                     }
-                    if (_airenv != null)
+                    if (env != null)
                     {
+                        _airenv = env;
                         // Records the just-loaded state as unchanged, so an immediate Save writes
                         // nothing.
                         _airenv.SaveHash();

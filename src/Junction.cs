@@ -135,10 +135,10 @@ namespace OSM2Airport
             else if (!exists && shouldbe)
             {
                 Junctions.Add(new Junction() { Node = Pos.Nodes[node] });
-                // Every road touching a new junction is redrawn.
+                // Every known road touching a new junction is redrawn.
                 foreach (var r in Pos.Nodes[node].References)
                 {
-                    if (Road.Roads[r].View != null)
+                    if (Road.Roads.ContainsKey(r))
                         Road.Roads[r].View?.RenderRoad();
                 }
             }

@@ -44,8 +44,8 @@ public class OSM
         public List<Element> elements { get; set; } = new List<Element>();
     }
     /// <summary>
-    /// Returns null when the file is missing or fails to parse; any exception after parsing still
-    /// returns the partly built map.
+    /// Returns null when the file is missing, fails to parse or fails to be processed, so a partly
+    /// built map is never returned.
     /// </summary>
     public static OSM Load(string filename, Position center)
     {
@@ -101,10 +101,11 @@ public class OSM
                         {
                             foreach (Member m in r.members) 
                             {
-                                if( m.type == "node")
-                                    json.Nodes[m._ref].references?.Add(r1);
-                                else if( m.type == "way")
-                                    json.Ways[m._ref].references?.Add(r1);
+                                // Members missing from the file, as in most extracts, are skipped.
+                                if( m.type == "node" && json.Nodes.TryGetValue(m._ref, out Node node))
+                                    node.references?.Add(r1);
+                                else if( m.type == "way" && json.Ways.TryGetValue(m._ref, out Way way))
+                                    way.references?.Add(r1);
                             }
                         }
                     }
@@ -192,14 +193,15 @@ public class OSM
                         }
                     }
                     // Clipboard access needs an STA thread, so Load must be called from the UI
-                    // thread.
-                    Clipboard.SetText(string.Join("\r\n", json.report));
+                    // thread. The clipboard refuses empty text, so an empty report is not copied.
+                    if (json.report.Count > 0)
+                        Clipboard.SetText(string.Join("\r\n", json.report));
                 }
                 #endregion
                 return json;
             }
             catch { 
-                return json; 
+                return null; 
             }
         }
         else
@@ -207,8 +209,8 @@ public class OSM
     }
 
     /// <summary>
-    /// Indexed by road count then distinct neighbour count; more than five of either throws and
-    /// aborts the load.
+    /// Indexed by road count then distinct neighbour count; a junction with more than five of either
+    /// is not counted.
     /// </summary>
     int[][] juncs = new int[][] { new int[6], new int[6], new int[6], new int[6], new int[6], new int[6] };
     List<String> report = new List<String>();
@@ -256,7 +258,8 @@ public class OSM
             }
         }
 
-        juncs[roads.Count][bearing.Count]++;
+        if (roads.Count < juncs.Length && bearing.Count < juncs[roads.Count].Length)
+            juncs[roads.Count][bearing.Count]++;
         report.Add(line);
     }
 

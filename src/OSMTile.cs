@@ -76,10 +76,10 @@ namespace OSM2Airport
             try
             {
                 // Id holds a backslash path, turned into a URL path under the tile server.
-                System.Net.Http.HttpResponseMessage response = await MainWindow.httpclient.GetAsync(url + Id?.Replace("\\", "/"));
+                using System.Net.Http.HttpResponseMessage response = await MainWindow.httpclient.GetAsync(url + Id?.Replace("\\", "/"));
                 response.EnsureSuccessStatusCode();
 
-                System.Drawing.Image image = System.Drawing.Image.FromStream(await response.Content.ReadAsStreamAsync());
+                using System.Drawing.Image image = System.Drawing.Image.FromStream(await response.Content.ReadAsStreamAsync());
                 var fullPath = MainWindow.Main?.TileRoot + Id;
 
                 if (fullPath != null && !Directory.Exists(Path.GetDirectoryName(fullPath)))

@@ -62,7 +62,7 @@ namespace OSM2Airport
             // A way counts as a building either through its own tags (any aeroway tag, or a hangar
             // or roof building) or through a relation it belongs to whose aeroway tag is anything
             // other than aerodrome. The second test does not look at RoadType.
-            Buildings = osm.Ways.Values.Where(o => o.RoadType == Road.RoadTypes.Building && o.tags!=null && (o.tags.ContainsKey("aeroway") || (o.tags.ContainsKey("building") && (o.tags["building"] == "hangar" || o.tags["building"] == "roof")))).Concat(osm.Ways.Values.Where(o => o.references != null && o.references.Where(p => p is Relation && p.tags.ContainsKey("aeroway") && p.tags["aeroway"] != "aerodrome").Count() > 0)).ToList();
+            Buildings = osm.Ways.Values.Where(o => o.RoadType == Road.RoadTypes.Building && o.tags!=null && (o.tags.ContainsKey("aeroway") || (o.tags.ContainsKey("building") && (o.tags["building"] == "hangar" || o.tags["building"] == "roof")))).Concat(osm.Ways.Values.Where(o => o.references != null && o.references.Where(p => p is Relation && p.tags.ContainsKey("aeroway") && p.tags["aeroway"] != "aerodrome").Count() > 0)).Distinct().ToList();
             // A gate node must be referenced by exactly one way; the gates import relies on this
             // when it calls Single() to fetch that way as the gate's path.
             Gates = osm.Nodes.Keys.Where(o => osm.Nodes[o].tags != null && osm.Nodes[o].tags.ContainsKey("aeroway") && osm.Nodes[o].tags["aeroway"] == "parking_position" && osm.Nodes[o].references.Where(p => p is Way).Count() == 1).Select(o => osm.Nodes[o]).ToList();
