@@ -28,13 +28,12 @@ namespace OSM2Airport
 
         public double Scale { get { return (double)GetValue(ScaleProperty); } set { SetValue(ScaleProperty, value); } }
         /// <summary>
-        /// Setting Scale resizes the canvas. Both dimensions use ExtentZ, so the canvas is square
-        /// in the height extent.
+        /// Setting Scale resizes the canvas to the width and height extents, as LoadAirport does.
         /// </summary>
         private static void ChangeScale(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var diag = (AirportDiagram)d;
-            diag.C.Width = diag.ExtentZ * (double)e.NewValue;
+            diag.C.Width = diag.ExtentX * (double)e.NewValue;
             diag.C.Height = diag.ExtentZ * (double)e.NewValue;
         }
 
@@ -236,14 +235,14 @@ namespace OSM2Airport
                 }
 
                 Path drawing = new Path() { Stroke = new SolidColorBrush(borderColor), StrokeThickness = 1.0, Fill = new SolidColorBrush(fillColor) };
-                // Path data is written with invariant-style points through :f2. The Z axis is
-                // negated because canvas Y grows downward while world Z grows northward.
-                string data = $"M{shiftX + path[0]:f2},{shiftY - path[1]:f2} ";
-                string lineTo(double x, double z) { return $"L{shiftX + x:f2},{shiftY - z:f2} "; }
+                // Path data is written in the invariant culture, so decimals keep their points. The
+                // Z axis is negated because canvas Y grows downward while world Z grows northward.
+                string data = FormattableString.Invariant($"M{shiftX + path[0]:f2},{shiftY - path[1]:f2} ");
+                string lineTo(double x, double z) { return FormattableString.Invariant($"L{shiftX + x:f2},{shiftY - z:f2} "); }
                 // The sign of the radius stored in the path list picks the SVG sweep flag:
                 // positive gives 0, negative gives 1. The radius itself is written as an absolute
                 // value.
-                string arcTo(double inn, double x, double z) { return $"A{Math.Abs(inn)},{Math.Abs(inn)} 0 0 {(inn > 0 ? 0 : 1)} {shiftX + x:f2},{shiftY - z:f2} "; }
+                string arcTo(double inn, double x, double z) { return FormattableString.Invariant($"A{Math.Abs(inn)},{Math.Abs(inn)} 0 0 {(inn > 0 ? 0 : 1)} {shiftX + x:f2},{shiftY - z:f2} "); }
                 // The path list is read as triples (cmd, x, z) that start after the initial x,z
                 // pair. A cmd of 0 means a line, and any other value is an arc radius.
                 for (int i = 0; i < path.Count() - 4; i += 3)
@@ -989,11 +988,11 @@ namespace OSM2Airport
         private void CreateBitmapFromCanvas(string filename)
         {
             if (C == null) return;
+            var he = C.RenderTransform;
             try
             {
-                var he = C.RenderTransform;
                 // The pan and zoom transform is removed, so the bitmap holds the whole diagram at
-                // 1 unit per pixel. It is restored after the save.
+                // 1 unit per pixel. It is restored after the save, or after a failed one.
                 C.RenderTransform = null;
                 var xx = new Size(ExtentX, ExtentZ);
                 C.Arrange(new Rect(xx));
@@ -1001,12 +1000,16 @@ namespace OSM2Airport
                 bmpCopied.Render(C);
                 PngBitmapEncoder pngImage = new PngBitmapEncoder();
                 pngImage.Frames.Add(BitmapFrame.Create(bmpCopied));
-                FileStream fs = File.Create(filename);
+                using FileStream fs = File.Create(filename);
                 pngImage.Save(fs);
                 fs.Close();
                 C.RenderTransform = he;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                C.RenderTransform = he;
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void Me_Activated(object sender, EventArgs e)
@@ -1035,10 +1038,10 @@ namespace OSM2Airport
             // and its sign flipped, and the sign picks the sweep direction in arcTo.
             if (turn > 0) { r *= -3; }
 
-            // The tangent length is capped at 90% of the shorter neighbouring segment. This stops
-            // a corner arc from reaching past the midpoint region of a short segment and
-            // overlapping the next corner.
-            var tl2 = Math.Min(len1 * 0.9, len2 * 0.9);
+            // The tangent length is capped at half the shorter neighbouring segment. This stops
+            // a corner arc from reaching past the midpoint of a short segment and overlapping the
+            // next corner.
+            var tl2 = Math.Min(len1 * 0.5, len2 * 0.5);
             var tl = Math.Abs(r * Math.Tan(turn / 2));
             if (tl > tl2)
             {

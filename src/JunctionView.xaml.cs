@@ -296,10 +296,9 @@ namespace OSM2Airport
                             int i = 0;
                             if (t2 == null)
                                 return;
-                            // Finds the first neighbour flagged as an endpoint. If none of the
-                            // first three is, i reaches 3 and the else branch below uses t2, while
-                            // ElementAt(3) is used for the road.
-                            while (!Junction.Neighbors.Values.ElementAt(i).isEndpoint && i < 3)
+                            // Finds the first neighbour flagged as an endpoint. If neither of the
+                            // first two is, the third is taken for both the point and the road.
+                            while (i < 2 && !Junction.Neighbors.Values.ElementAt(i).isEndpoint)
                                 i++;
                             if (i == 0)
                                 (tEnd, dEnd) = (t0, d0);
@@ -398,11 +397,12 @@ namespace OSM2Airport
                     // its origin.
                     var extend = origin + (pivot - origin) * ((factor + 1) / factor);
 
-                    // A road keeps at most one modification; any earlier one is replaced.
+                    // A road keeps at most one modification; any earlier one is replaced, keeping
+                    // its pivot move.
                     var o = Junction?.Modifications.Where(o => o.Road == local.roadid).FirstOrDefault();
                     if (o != null)
                         Junction?.Modifications.Remove(o);
-                    Junction?.Modifications.Add(new(local.roadid, Junction.Node, null, extend));
+                    Junction?.Modifications.Add(new(local.roadid, Junction.Node, o?.move, extend));
 
                     RenderModifications();
                 }
@@ -411,7 +411,7 @@ namespace OSM2Airport
                     var o = Junction?.Modifications.Where(o => o.Road == localRoads[ind].roadid).FirstOrDefault();
                     if (o != null)
                         Junction?.Modifications.Remove(o);
-                    Junction?.Modifications.Add(new(local.roadid, Junction.Node, null, null));
+                    Junction?.Modifications.Add(new(local.roadid, Junction.Node, o?.move, null));
 
                     RenderModifications();
                 }
@@ -461,12 +461,15 @@ namespace OSM2Airport
                         if (local.extend == null)
                             Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset));
                         else
-                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset, null));
+                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset, local.extend));
                         break;
                     case 1:
-                        // An extension point can be placed only on a road that already has one.
+                        // An extension point can be placed only on a road that already has one; the
+                        // pivot move stays, and without an extension the modification is kept.
                         if (local.extend != null)
-                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, null, offset));
+                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, o?.move, offset));
+                        else if (o != null)
+                            Junction?.Modifications.Add(o);
                         break;
                 }
 

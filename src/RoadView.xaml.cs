@@ -88,7 +88,8 @@ namespace OSM2Airport
             var endPoint = MtoXY(Road.knots[0].pos.x, Road.knots[0].pos.z);
             // The diamond is 10 units across, centred on the point; for (100,50) its left tip is
             // at (95,50).
-            Geometry dot(Point pt) => Geometry.Parse($"M{pt.X - 5},{pt.Y} l5,-5l5,5l-5,5z");
+            // Coordinates are written in the invariant culture, so decimals keep their points.
+            Geometry dot(Point pt) => Geometry.Parse(FormattableString.Invariant($"M{pt.X - 5},{pt.Y} l5,-5l5,5l-5,5z"));
             G.Children.Add(new Path() { Stroke = IsSelected ? Brushes.Red : endIsJunction ? Brushes.Black : Brushes.LimeGreen, Fill = endIsJunction || IsSelected ? Brushes.Red : Brushes.White, StrokeThickness = endIsJunction ? 2 : 1, Data = dot(endPoint) });
             for (int i = 1; i < Road.knots.Count; i++)
             {
@@ -108,7 +109,7 @@ namespace OSM2Airport
                 Point B = next(pt, theta - Math.PI / 2, Road.width / 2 / Scale);
                 Point C = next(pt, theta + Math.PI / 2, Road.width / 2 / Scale);
                 Point D = next(endPoint, theta + Math.PI / 2, Road.width / 2 / Scale);
-                G.Children.Add(new Path() { Stroke = Brushes.Blue, StrokeThickness = 1, Data = Geometry.Parse($"M{A.X},{A.Y}L{B.X},{B.Y}L{C.X},{C.Y}L{D.X},{D.Y}z") });
+                G.Children.Add(new Path() { Stroke = Brushes.Blue, StrokeThickness = 1, Data = Geometry.Parse(FormattableString.Invariant($"M{A.X},{A.Y}L{B.X},{B.Y}L{C.X},{C.Y}L{D.X},{D.Y}z")) });
                 G.Children.Add(new Line() { X1 = endPoint.X, Y1 = endPoint.Y, X2 = pt.X, Y2 = pt.Y, Stroke = IsSelected ? Brushes.Orange : Brushes.Yellow, StrokeThickness = 2 });
                 endIsJunction = Junction.Junctions.Where(o => o.Node.id != 0 && o.Node.id == Road.knots[i].pos.id).Any();
                 // The fill test here differs from the first knot's: a selected junction gets red
