@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Numerics;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
@@ -27,7 +25,7 @@ public class OSM
     /// Scales a degree offset to metres: 156543.03 * 256 is the equatorial circumference in metres,
     /// times cos(lat) for longitude shrink. With lat 0 and deg 1 this gives about 111,319 m.
     /// </summary>
-    private static double proj(double? lat, double? deg) => (double)((Convert.ToDouble(deg) * (Math.Cos(Math.PI * Convert.ToDouble(lat) / 180) * 256 * 156543.03) / 360));
+    private static double proj(double? lat, double? deg) => Convert.ToDouble(deg) * (Math.Cos(Math.PI * Convert.ToDouble(lat) / 180) * 256 * 156543.03) / 360;
 
     /// <summary>
     /// x is east offset scaled at the centre latitude, z is north offset with no cosine; requires
@@ -39,7 +37,7 @@ public class OSM
             z = proj(0, point.Latitude - _center?.Latitude) 
         };
 
-    internal class OSM1
+    internal class OSMDocument
     {
         public List<Element> elements { get; set; } = new List<Element>();
     }
@@ -51,7 +49,7 @@ public class OSM
     {
         OSM json = null;
 
-        OSM1 osm = null;
+        OSMDocument osm = null;
 
         _center = center;
 
@@ -62,7 +60,7 @@ public class OSM
                 using (TextReader reader = new StreamReader(filename))
                 {
                     string chunk = reader.ReadToEnd();
-                    osm = JsonSerializer.Deserialize<OSM1>(chunk);
+                    osm = JsonSerializer.Deserialize<OSMDocument>(chunk);
                 }
                 if (osm != null)
                 {
@@ -75,37 +73,37 @@ public class OSM
                     }
                     foreach (var w in from e in osm.elements where e.type == "way" select e)
                     {
-                        Way way1 = new Way
+                        Way way = new Way
                         {
                             id = w.id,
                             nodes = w.nodes,
                             tags = w.tags
                         };
-                        json.Ways.Add(w.id, way1);
+                        json.Ways.Add(w.id, way);
                         // Registers each way on its nodes so junction searches can find which ways
                         // share a node.
                         if (w.nodes != null)
                             foreach (ulong nid in w.nodes)
-                                json.Nodes[nid].references?.Add(way1);
+                                json.Nodes[nid].references?.Add(way);
                     }
                     foreach (var r in from e in osm.elements where e.type == "relation" select e)
                     {
-                        Relation r1 = new Relation
+                        Relation relation = new Relation
                         {
                             id = r.id,
-                            members = r.members != null ? r.members : null,
+                            members = r.members,
                             tags = r.tags,
                         };
-                        json.Rels.Add(r.id, r1);
+                        json.Rels.Add(r.id, relation);
                         if (r.members != null) 
                         {
                             foreach (Member m in r.members) 
                             {
                                 // Members missing from the file, as in most extracts, are skipped.
                                 if( m.type == "node" && json.Nodes.TryGetValue(m._ref, out Node node))
-                                    node.references?.Add(r1);
+                                    node.references?.Add(relation);
                                 else if( m.type == "way" && json.Ways.TryGetValue(m._ref, out Way way))
-                                    way.references?.Add(r1);
+                                    way.references?.Add(relation);
                             }
                         }
                     }
@@ -178,20 +176,15 @@ public class OSM
                 #region gen taxiways
                 if( json != null)
                 {
-                    List<Node> Touts = json.GetJunctions();
+                    List<Node> junctions = json.GetJunctions();
 
                     // The report is cleared after junctions are found but before lines are added,
                     // so it only holds this load's junctions.
                     json.report.Clear();
 
-                    foreach (Node Tout in Touts)
-                        json.ConvertJunctionToConnection(Tout);
+                    foreach (Node junction in junctions)
+                        json.ConvertJunctionToConnection(junction);
 
-                    for (int runway1 = 2; runway1 < 6; runway1++) {
-                        for (int runway2 = 2; runway2 < 6; runway2++) {
-
-                        }
-                    }
                     // Clipboard access needs an STA thread, so Load must be called from the UI
                     // thread. The clipboard refuses empty text, so an empty report is not copied.
                     if (json.report.Count > 0)
@@ -367,7 +360,6 @@ public class Way : IElement
 
     internal int TestForAcuteTurn()
     {
-        int result = 0;
         for (int i = 0; i < angles.Count - 1; i++)
         {
             // Turn as a fraction of pi; values between 0.5 and 1.5 mean a change over 90 degrees,
@@ -380,7 +372,7 @@ public class Way : IElement
                 return i + 1;
             }
         }
-        return result;
+        return 0;
     }
 
 }
