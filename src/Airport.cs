@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -80,14 +79,6 @@ namespace OSM2Airport
 		[JsonIgnore]
 		public bool Changes { get; set; }
 
-		[JsonIgnore]
-		public string icao
-		{
-			get
-			{
-				return this.ICAO;
-			}
-		}
 		public void CheckForChanges()
 		{
 			if (this.Changes) return;
@@ -106,7 +97,7 @@ namespace OSM2Airport
 		private void GetRunways()
 		{
 			Runways.Clear();
-			foreach (Road rd in roads.Where(i => i.type == 2))
+			foreach (Road rd in roads.Where(i => i.RoadType == Road.RoadTypes.Runway))
 			{
 				// Displaced threshold is converted from feet to metres (0.3048) before moving
 				// along the road.
@@ -117,37 +108,37 @@ namespace OSM2Airport
 				Match m = new Regex("^(\\d{1,2})([LCR]{0,1})$").Match(rw.Name);
 				if (m.Success)
 				{
-					int rrnum = int.Parse(m.Groups[1].Value);
+					int number = int.Parse(m.Groups[1].Value);
 					// Reciprocal heading is 18 away modulo 36; adding 100 keeps two digits after
 					// the leading 1. Example: 27 gives 100 + 45 % 36 = 109, so "09"; 18 gives 100,
 					// which becomes "36".
-					int rr = 100 + (rrnum + 18) % 36;
-					string rrx = rr == 100 ? ("36") : rr.ToString().Substring(1);
+					int reciprocal = 100 + (number + 18) % 36;
+					string reciprocalName = reciprocal == 100 ? "36" : reciprocal.ToString().Substring(1);
 					// Both the zero-padded and unpadded forms are tried, so "09" and "9" both
 					// match the reciprocal runway.
-					string rrxs = rrx.StartsWith("0") ? rrx.Substring(1) : rrx;
+					string reciprocalShortName = reciprocalName.StartsWith("0") ? reciprocalName.Substring(1) : reciprocalName;
 					switch (m.Groups[2].Value)
 					{
 						case "L":
-							rrx = rrx + "R";
-							rrxs = rrxs + "R";
+							reciprocalName = reciprocalName + "R";
+							reciprocalShortName = reciprocalShortName + "R";
 							// Parallel lookup only finds L/R pairs with the same number; a "C"
 							// runway never gets a parallel.
 							rw.Parallel = Runways.Where(o => o.Name == m.Groups[1].Value + "R").FirstOrDefault();
 							break;
 						case "R":
-							rrx = rrx + "L";
-							rrxs = rrxs + "L";
+							reciprocalName = reciprocalName + "L";
+							reciprocalShortName = reciprocalShortName + "L";
 							rw.Parallel = Runways.Where(o => o.Name == m.Groups[1].Value + "L").FirstOrDefault();
 							break;
 						case "C":
-							rrx = rrx + "C";
-							rrxs = rrxs + "C";
+							reciprocalName = reciprocalName + "C";
+							reciprocalShortName = reciprocalShortName + "C";
 							break;
 					}
 					// Stays null when no runway with the reciprocal name exists, or when the name
 					// does not match the pattern above.
-					rw.Reciprocal = Runways.Where(o => o.Name == rrx || o.Name == rrxs).FirstOrDefault();
+					rw.Reciprocal = Runways.Where(o => o.Name == reciprocalName || o.Name == reciprocalShortName).FirstOrDefault();
 				}
 			}
 		}
@@ -229,7 +220,7 @@ namespace OSM2Airport
 				}
 				// Gates are written from roads of type 1 linked to the terminal, sorted by name,
 				// with the "gate_" prefix removed to match what GetTerminals expects.
-				tr.WriteLine(",\"" + string.Join(',',t.Airlines) + "\",\"" + string.Join(',',roads.Where(o => o.type == 1 && o.Terminal == t).OrderBy(o => o.name).Select(o => o.name.Replace("gate_","")).ToList()) + "\"");
+				tr.WriteLine(",\"" + string.Join(',',t.Airlines) + "\",\"" + string.Join(',',roads.Where(o => o.RoadType == Road.RoadTypes.Gate && o.Terminal == t).OrderBy(o => o.name).Select(o => o.name.Replace("gate_","")).ToList()) + "\"");
 			}
 		}
 
@@ -240,9 +231,9 @@ namespace OSM2Airport
 
 		internal void FixUniqueRoadNames()
 		{
-			foreach (Road r in roads.Where(o => (o.name == "Unnamed" || o.name == "carroad") && o.type != 1))
+			foreach (Road r in roads.Where(o => (o.name == "Unnamed" || o.name == "carroad") && o.RoadType != Road.RoadTypes.Gate))
 			{
-				string prefix = r.type == 0 ? "taxiway" : r.type == 4 ? "taxicar" : "carroad";
+				string prefix = r.RoadType == Road.RoadTypes.Taxiway ? "taxiway" : r.RoadType == Road.RoadTypes.TaxiCar ? "taxicar" : "carroad";
 				r.name = Road.NextGeneric(roads, prefix);
 			}
 
@@ -274,7 +265,7 @@ namespace OSM2Airport
 					// Must run after _airport is assigned, since SyncKnots reads _airport.roads.
 					_airport.SyncKnots();
 					_airport._folder = System.IO.Path.GetDirectoryName(filepath);
-						_airport.GetRunways();
+					_airport.GetRunways();
 					_airport.GetGates();
 					_airport.GetTerminals();
 					MainWindow.Main.cmbTerminal.ItemsSource = _airport.Terminals;
@@ -299,11 +290,11 @@ namespace OSM2Airport
 			
 			string name_store = "";
 			int name_index = 1;
-			foreach (Road rd in _airport.roads.Where(o => o.id == 0lu))
+			foreach (Road rd in _airport.roads.Where(o => o.id == 0UL))
 			{
 				// Roads without an id get one above the current maximum and never below 400001, or
 				// 400000 if there are no roads.
-				rd.id = (ulong)(_airport.roads.Count > 0 ? (long)Math.Max(_airport.roads.Select(o => o.id).Max(), 400000lu) + 1 : 400000L);
+				rd.id = _airport.roads.Count > 0 ? Math.Max(_airport.roads.Select(o => o.id).Max(), 400000UL) + 1 : 400000UL;
 				if (!Road.Roads.ContainsKey(rd.id))
 				{
 					Road.Roads.Add(rd.id, rd);
@@ -336,7 +327,7 @@ namespace OSM2Airport
 		internal void SaveHash()
 		{
 			string s = JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions() { WriteIndented = true });
-			if (s != null) __hash = s.GetHashCode();
+			if (s != null) _hash = s.GetHashCode();
 		}
 		public static void FlagChange()
 		{
@@ -345,7 +336,7 @@ namespace OSM2Airport
 
 	
 		[JsonIgnore]
-		private int __hash = 0;
+		private int _hash = 0;
 
 		public static Airport MakeNew()
 		{
@@ -361,7 +352,7 @@ namespace OSM2Airport
 			// File is only rewritten when the serialised JSON differs from the last saved or
 			// loaded state, or when it goes to another path.
             string fp = (filepath == "" ? _filepath : filepath);
-			if (s.GetHashCode() != __hash || fp != _filepath)
+			if (s.GetHashCode() != _hash || fp != _filepath)
 			{
                 _filepath = fp;
 				int i = 1;

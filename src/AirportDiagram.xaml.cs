@@ -690,7 +690,7 @@ namespace OSM2Airport
             try
             {
                 refreshing = true;
-                Title = "Airport Diagram - " + ap.icao;
+                Title = "Airport Diagram - " + ap.ICAO;
                 // The bounds start at 0, so the world origin is always included in the extent.
                 double minX = 0, minZ = 0, maxX = 0, maxZ = 0;
                 foreach (Road rr in ap.roads)
@@ -1018,7 +1018,7 @@ namespace OSM2Airport
             if (!refreshing) return;
             refreshing = false;
             if (Airport.GetAirport() is not Airport ap) return;
-            CreateBitmapFromCanvas(ap._folder + "\\" + ap.icao + ".png");
+            CreateBitmapFromCanvas(ap._folder + "\\" + ap.ICAO + ".png");
         }
 
         (double x1, double z1, double radius, double x2, double z2) CornerArc(double x, double z, double r, double a1, double a2, double len1, double len2)

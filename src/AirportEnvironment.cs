@@ -13,7 +13,7 @@ namespace OSM2Airport
         [JsonIgnore]
         private string _filepath;
         [JsonIgnore]
-        private int __hash;
+        private int _hash;
 
         private static AirportEnvironment _airenv = new AirportEnvironment();
         public static AirportEnvironment GetEnv()
@@ -73,7 +73,7 @@ namespace OSM2Airport
             string jsondata = System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions() { WriteIndented = true });
             if (jsondata != null)
             {
-                __hash = jsondata.GetHashCode();
+                _hash = jsondata.GetHashCode();
             }
         }
 
@@ -86,7 +86,7 @@ namespace OSM2Airport
             string jsondata = System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions() { WriteIndented = true });
             if (jsondata == null) return;
             if (string.IsNullOrEmpty(filepath)) return;
-            if (jsondata.GetHashCode() == __hash && filepath == _filepath && File.Exists(filepath)) return;
+            if (jsondata.GetHashCode() == _hash && filepath == _filepath && File.Exists(filepath)) return;
             _filepath = filepath;
             string path = _filepath;
             // Finds the first free backup slot. With .1 and .2 present, cnt becomes 3, .2 is
