@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 
 namespace OSM2Airport
 {
@@ -70,11 +69,11 @@ namespace OSM2Airport
                 return;
             // Only taxiway, runway and gate roads count, and each road id listed in the node's
             // references must already be in Road.Roads.
-            var aroads = Node.References.Where(o => Road.Roads.ContainsKey(o) && roadtypes.Contains(Road.Roads[o].RoadType)).Select(o => Road.Roads[o]).ToList();
+            var roads = Node.References.Where(o => Road.Roads.ContainsKey(o) && roadtypes.Contains(Road.Roads[o].RoadType)).Select(o => Road.Roads[o]).ToList();
 
             Neighbors.Clear();
-            string output = $"{Node.id}\t{aroads.Count}\t{Pos.Nodes[Node.id].x:f2},{Pos.Nodes[Node.id].z:f2}\t";
-            foreach (var road in aroads)
+            string output = $"{Node.id}\t{roads.Count}\t{Pos.Nodes[Node.id].x:f2},{Pos.Nodes[Node.id].z:f2}\t";
+            foreach (var road in roads)
             {
                 if (road?.knots != null)
                 {
@@ -107,20 +106,6 @@ namespace OSM2Airport
                         }
                     }
                 }
-            }
-
-            switch (aroads.Count)
-            {
-                case 2:
-                    break;
-                case 3:
-                    break;
-                case 4:
-                    break;
-                case 5:
-                    break;
-                case 6:
-                    break;
             }
         }
         internal static void Retest(ulong node)

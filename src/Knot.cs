@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace OSM2Airport
 {
@@ -137,12 +136,12 @@ namespace OSM2Airport
         /// Every reported change also flags the airport as modified, even when nobody is subscribed
         /// to PropertyChanged.
         /// </summary>
-        private void PropertyChange(string v)
+        private void PropertyChange(string propertyName)
         {
             Airport.FlagChange();
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(v));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
 
