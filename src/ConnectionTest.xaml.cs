@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace OSM2Airport
 {
@@ -24,15 +23,15 @@ namespace OSM2Airport
             // The shared segment list is rebuilt from scratch, and fully filled before any crosses
             // are computed, so every road is tested against all others.
             Segment.segments.Clear();
-            // Only road types below 3 take part in the connection tests.
-            foreach (Road road in airport.roads.Where(o => o.type < 3))
+            // Only taxiways, gates and runways take part in the connection tests.
+            foreach (Road road in airport.roads.Where(o => o.RoadType < Road.RoadTypes.Guideline))
             {
                 for(int i=0; i<road.knots.Count - 1; i++)
                 {
                     Segment.segments.Add(new Segment() { a = road.knots[i].ToVector2(), b = road.knots[i + 1].ToVector2(), id = road.id, index = i});
                 }
             }
-            foreach(Road road in airport.roads.Where(o => o.type < 3))
+            foreach(Road road in airport.roads.Where(o => o.RoadType < Road.RoadTypes.Guideline))
             {
                 // Crosses are reset each run so repeated tests do not accumulate.
                 road.crosses = new List<Segment.Cross>();
@@ -49,13 +48,13 @@ namespace OSM2Airport
             lbErrors.Items.Add("Checking for roads missing connections");
             // A road with no crossing at all is unconnected; "#n" tells apart roads sharing a
             // name.
-            foreach (var road in airport.roads.Where(o => o.type<3 && o.crosses.Count == 0).OrderBy(o=>o.name).Select(o=>o.name + (o.Instance>1? $"#{o.Instance}":"")).ToList())
+            foreach (var road in airport.roads.Where(o => o.RoadType < Road.RoadTypes.Guideline && o.crosses.Count == 0).OrderBy(o=>o.name).Select(o=>o.name + (o.Instance>1? $"#{o.Instance}":"")).ToList())
             {
                 lbErrors.Items.Add("ERROR: " + road + " is not connected");
             }
             lbErrors.Items.Add("Checking for taxiways going nowhere");
-            // A taxiway (type 0) with exactly one crossing is reported as a dead end.
-            foreach (var road in airport.roads.Where(o => o.type == 0 && o.crosses.Count == 1).OrderBy(o => o.name).Select(o => o.name + (o.Instance > 1 ? $"#{o.Instance}" : "")).ToList())
+            // A taxiway with exactly one crossing is reported as a dead end.
+            foreach (var road in airport.roads.Where(o => o.RoadType == Road.RoadTypes.Taxiway && o.crosses.Count == 1).OrderBy(o => o.name).Select(o => o.name + (o.Instance > 1 ? $"#{o.Instance}" : "")).ToList())
             {
                 lbErrors.Items.Add("WARNING: Taxiway " + road + " goes nowhere");
             }
@@ -63,14 +62,14 @@ namespace OSM2Airport
             // Per runway, this holds the crossings accepted so far; a taxiway crossing within 15
             // units of an accepted one with the same taxiway name is reported instead of added.
             List<Segment.Cross> taxiways = new List<Segment.Cross>();
-            foreach (var road in airport.roads.Where(o => o.type == 2))
+            foreach (var road in airport.roads.Where(o => o.RoadType == Road.RoadTypes.Runway))
             {
                 taxiways.Clear();
                 foreach(var cross in road.crosses)
                 {
                     bool err = false;
                     var r = airport.roads.Where(o => o.id == cross.road).SingleOrDefault();
-                    if (r != null && r.type == 0)
+                    if (r != null && r.RoadType == Road.RoadTypes.Taxiway)
                     {
                         foreach (var cr in taxiways.Where(o => Road.Roads[o.road].name == Road.Roads[cross.road].name))
                         {
@@ -86,11 +85,11 @@ namespace OSM2Airport
                 }
             }
             lbErrors.Items.Add("Checking STOP GATES and HOLD POINTS");
-            foreach (var road in airport.roads.Where(o => o.type == 0))
+            foreach (var road in airport.roads.Where(o => o.RoadType == Road.RoadTypes.Taxiway))
             {
                 bool hasstops = false;
                 // Gate types 2 and 3 are stop gates; each needs saved_gateroads and its road needs
-                // at least one runway (type 2) crossing.
+                // at least one runway crossing.
                 foreach(var knot in road.knots.Where(o => o.gatetype == 2 || o.gatetype == 3))
                 {
                     hasstops = true;
@@ -101,7 +100,7 @@ namespace OSM2Airport
                 }
                 if (hasstops)
                 {
-                    if(!road.crosses.Where(o=>Road.Roads[o.road].type==2).Any())
+                    if(!road.crosses.Where(o=>Road.Roads[o.road].RoadType == Road.RoadTypes.Runway).Any())
                     {
                         lbErrors.Items.Add("ERROR: STOP GATE on road " + road.name + (road.Instance > 1 ? $"#{road.Instance}" : "") + " has no runway cross");
                     }
@@ -113,7 +112,7 @@ namespace OSM2Airport
                 }
             }
             lbErrors.Items.Add("Checking Terminals (gates) for issues");
-            foreach (var road in airport.roads.Where(o => o.type == 1))
+            foreach (var road in airport.roads.Where(o => o.RoadType == Road.RoadTypes.Gate))
             {   
                 // The gate checks form an else-if chain, so only the first failing rule is
                 // reported per gate; the length check below runs regardless.
@@ -121,11 +120,11 @@ namespace OSM2Airport
                 {
                     lbErrors.Items.Add("ERROR: Terminal gate is not connected to the taxiways: " + road.name);
                 } else
-                if (Road.Roads[road.crosses[0].road].type != 0)
+                if (Road.Roads[road.crosses[0].road].RoadType != Road.RoadTypes.Taxiway)
                 {
                     lbErrors.Items.Add("ERROR: Terminal gate's first connection has to be a taxiway: " + road.name);
                 } else
-                if (road.crosses.Where(o => Road.Roads[o.road].type == 0).Count() > 1)
+                if (road.crosses.Where(o => Road.Roads[o.road].RoadType == Road.RoadTypes.Taxiway).Count() > 1)
                 {
                     lbErrors.Items.Add("ERROR: Only one taxiway contact allowed per terminal gate: " + road.name);
                 } else
