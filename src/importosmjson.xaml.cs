@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static System.Double;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows;
-using System.Windows.Input;
 
 namespace OSM2Airport
 {
@@ -88,8 +85,6 @@ namespace OSM2Airport
             if (airport?.roads == null)
                 return;
 
-            Position center = new Position(airport.Latitude, airport.Longitude);
-
             int i = 0;
 
             // The case labels must match the button texts in the XAML exactly, or the click is
@@ -101,7 +96,7 @@ namespace OSM2Airport
                     // row are both removed. Existing roads of the category are cleared before the
                     // new ones are added.
                     while (i < airport.roads.Count)
-                        if (airport.roads[i].type == 0)
+                        if (airport.roads[i].RoadType == Road.RoadTypes.Taxiway)
                             airport.roads.RemoveAt(i);
                         else
                             ++i;
@@ -134,7 +129,7 @@ namespace OSM2Airport
                     break;
                 case "#1-Gates":
                     while (i < airport.roads.Count)
-                        if (airport.roads[i].type == 1)
+                        if (airport.roads[i].RoadType == Road.RoadTypes.Gate)
                             airport.roads.RemoveAt(i);
                         else
                             ++i;
@@ -165,7 +160,7 @@ namespace OSM2Airport
                     break;
                 case "#2-Runways":
                     while (i < airport.roads.Count)
-                        if (airport.roads[i].type == 2)
+                        if (airport.roads[i].RoadType == Road.RoadTypes.Runway)
                             airport.roads.RemoveAt(i);
                         else
                             ++i;
@@ -203,7 +198,7 @@ namespace OSM2Airport
                     break;
                 case "#4-Taxi Car":
                     while (i < airport.roads.Count)
-                        if (airport.roads[i].type == 4)
+                        if (airport.roads[i].RoadType == Road.RoadTypes.TaxiCar)
                             airport.roads.RemoveAt(i);
                         else
                             ++i;
@@ -232,7 +227,7 @@ namespace OSM2Airport
                     List<string> result = (from object? o in filter.items.SelectedItems select ((string)o).Substring(0,((string)o).IndexOf(" ("))).ToList();
 
                     while (i < airport.roads.Count)
-                        if (airport.roads[i].type == 5)
+                        if (airport.roads[i].RoadType == Road.RoadTypes.CarRoad)
                             airport.roads.RemoveAt(i);
                         else
                             ++i;
