@@ -70,7 +70,7 @@ namespace OSM2Airport
             return new Size(formattedText.Width, formattedText.Height);
         }
 
-        private double calcturn(double turn)
+        private double WrapTurn(double turn)
         {
             if (turn > Math.PI) turn -= 2 * Math.PI;
             if (turn < -Math.PI) turn += 2 * Math.PI;
@@ -175,37 +175,37 @@ namespace OSM2Airport
                     int i;
                     for (i = 1; i < road.knots.Count - 1; i++)
                     {
-                        double dangle = calcturn(road.knots[i].angle_out - road.knots[i - 1].angle_out);
+                        double dangle = WrapTurn(road.knots[i].angle_out - road.knots[i - 1].angle_out);
                         // Bends under 0.01 rad get one offset point that uses the half-angle
                         // heading instead of an arc.
                         if (Math.Abs(dangle) < 0.01)
                         {
-                            (x, z) = NextLine((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.knots[i].angle_out - dangle / 2 - Math.PI / 2, road.width / 2);
+                            (x, z) = NextLine(road.knots[i].pos.x, road.knots[i].pos.z, road.knots[i].angle_out - dangle / 2 - Math.PI / 2, road.width / 2);
                             path.Add(0); path.Add(x); path.Add(z);
                         }
                         else
                         {
                             double cx1, cz1, cx2, cz2, rx;
-                            (cx1, cz1, rx, cx2, cz2) = CornerArc((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.width / 2, road.knots[i - 1].angle_out, road.knots[i].angle_out, road.knots[i - 1].length_out, road.knots[i].length_out);
+                            (cx1, cz1, rx, cx2, cz2) = CornerArc(road.knots[i].pos.x, road.knots[i].pos.z, road.width / 2, road.knots[i - 1].angle_out, road.knots[i].angle_out, road.knots[i - 1].length_out, road.knots[i].length_out);
 
                             path.Add(0); // Command to create a line
                             path.Add(cx1); path.Add(cz1);
                             path.Add(rx); path.Add(cx2); path.Add(cz2);
                         }
                     }
-                    (x, z) = NextLine((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.knots[i - 1].angle_out - Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[i].pos.x, road.knots[i].pos.z, road.knots[i - 1].angle_out - Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
-                    (x, z) = NextLine((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.knots[i - 1].angle_out + Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[i].pos.x, road.knots[i].pos.z, road.knots[i - 1].angle_out + Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
                     // Stepping back one knot leaves the last knot out of the return pass. The
                     // return pass then walks the interior knots in reverse for the opposite edge.
                     i--;
                     for (; i > 0; i--)
                     {
-                        double dangle = calcturn(road.knots[i - 1].angle_out - road.knots[i].angle_out);
+                        double dangle = WrapTurn(road.knots[i - 1].angle_out - road.knots[i].angle_out);
                         if (Math.Abs(dangle) < 0.01)
                         {
-                            (x, z) = NextLine((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.knots[i].angle_out + dangle / 2 + Math.PI / 2, road.width / 2);
+                            (x, z) = NextLine(road.knots[i].pos.x, road.knots[i].pos.z, road.knots[i].angle_out + dangle / 2 + Math.PI / 2, road.width / 2);
                             path.Add(0); path.Add(x); path.Add(z);
                         }
                         else
@@ -221,16 +221,16 @@ namespace OSM2Airport
                             path.Add(rx); path.Add(cx2); path.Add(cz2);
                         }
                     }
-                    (x, z) = NextLine((double)road.knots[i].pos.x, (double)road.knots[i].pos.z, road.knots[i].angle_out + Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[i].pos.x, road.knots[i].pos.z, road.knots[i].angle_out + Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
                 }
                 else
                 {
-                    (x, z) = NextLine((double)road.knots[1].pos.x, (double)road.knots[1].pos.z, road.knots[0].angle_out - Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[1].pos.x, road.knots[1].pos.z, road.knots[0].angle_out - Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
-                    (x, z) = NextLine((double)road.knots[1].pos.x, (double)road.knots[1].pos.z, road.knots[0].angle_out + Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[1].pos.x, road.knots[1].pos.z, road.knots[0].angle_out + Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
-                    (x, z) = NextLine((double)road.knots[0].pos.x, (double)road.knots[0].pos.z, road.knots[0].angle_out + Math.PI / 2, road.width / 2);
+                    (x, z) = NextLine(road.knots[0].pos.x, road.knots[0].pos.z, road.knots[0].angle_out + Math.PI / 2, road.width / 2);
                     path.Add(0); path.Add(x); path.Add(z);
                 }
 
@@ -242,7 +242,7 @@ namespace OSM2Airport
                 // The sign of the radius stored in the path list picks the SVG sweep flag:
                 // positive gives 0, negative gives 1. The radius itself is written as an absolute
                 // value.
-                string arcTo(double inn, double x, double z) { return FormattableString.Invariant($"A{Math.Abs(inn)},{Math.Abs(inn)} 0 0 {(inn > 0 ? 0 : 1)} {shiftX + x:f2},{shiftY - z:f2} "); }
+                string arcTo(double radius, double x, double z) { return FormattableString.Invariant($"A{Math.Abs(radius)},{Math.Abs(radius)} 0 0 {(radius > 0 ? 0 : 1)} {shiftX + x:f2},{shiftY - z:f2} "); }
                 // The path list is read as triples (cmd, x, z) that start after the initial x,z
                 // pair. A cmd of 0 means a line, and any other value is an arc radius.
                 for (int i = 0; i < path.Count() - 4; i += 3)
@@ -465,13 +465,13 @@ namespace OSM2Airport
 
         private Grid RunwayNumber(string text, Point p, double rotate)
         {
-            //              0  1    2  3  4    5  6  7  8  9  L  C  R
-            double[] ww = { 6, 2.2, 6, 6, 7.8, 6, 6, 7, 6, 6, 6, 6, 6, 6 };
+            //                    0  1    2  3  4    5  6  7  8  9  L  C  R
+            double[] advances = { 6, 2.2, 6, 6, 7.8, 6, 6, 7, 6, 6, 6, 6, 6, 6 };
             // The advance widths follow the same order as the glyph string. A character outside
             // that string gives index −1 and throws.
-            double w = ww["0123456789LCR".IndexOf(text[0])];
+            double w = advances["0123456789LCR".IndexOf(text[0])];
             if (text.Length == 2)
-                w = text == "11" ? 12 : (w + 4.4 + ww["0123456789LCR".IndexOf(text[1])]);
+                w = text == "11" ? 12 : (w + 4.4 + advances["0123456789LCR".IndexOf(text[1])]);
             Grid g = new Grid();
             var (path, width, height) = RunwayChar(text[0]);
             Point pos = text.Length == 1 ? p : NextLine(p, rotate - Math.PI / 2, (w - width) / 2);
@@ -537,17 +537,17 @@ namespace OSM2Airport
                 // when the runway has a letter, because the letter takes up extra space.
                 double center_start = r.HasLetter ? ft2m(390) : ft2m(310);
                 var center_length = rw - 2 * center_start;
-                // The count of dash cycles is chosen so each cycle is about 61.5 m. r_l then
-                // stretches the cycles to fill the length exactly: n cycles of 2.5·r_l plus
-                // 1.5·r_l more.
-                var r_s = Math.Floor((center_length - 36.9) / 61.5);
-                var r_l = center_length / (r_s * 2.5 + 1.5);
+                // The count of dash cycles is chosen so each cycle is about 61.5 m. unit then
+                // stretches the cycles to fill the length exactly: cycles of 2.5·unit plus
+                // 1.5·unit more.
+                var cycles = Math.Floor((center_length - 36.9) / 61.5);
+                var unit = center_length / (cycles * 2.5 + 1.5);
                 var n = ft2m(r.Road.displaced_treshold ?? 0) + center_start;
                 var m = n + center_length;
                 // Dashes are added from both ends towards the middle. This keeps the pattern
                 // symmetric, and the guard stops the two ends from drawing duplicate dashes where
                 // they meet.
-                while (n < m) { ret.Children.Add(segment(r.Road, n, r_l * 1.5)); if (m > n + 1.5 * r_l) ret.Children.Add(segment(r.Road, m, -r_l * 1.5)); n += 2.5 * r_l; m -= 2.5 * r_l; }
+                while (n < m) { ret.Children.Add(segment(r.Road, n, unit * 1.5)); if (m > n + 1.5 * unit) ret.Children.Add(segment(r.Road, m, -unit * 1.5)); n += 2.5 * unit; m -= 2.5 * unit; }
             }
             // Yellow chevrons are drawn every 100 ft inside the displaced threshold area, starting
             // 1 m before the threshold. The leg length is limited so that a chevron fits the
@@ -645,8 +645,7 @@ namespace OSM2Airport
 
         public bool LoadAirport(Airport airport, OSM? osm = null)
         {
-            Airport? ap = airport;
-            if (ap == null) return false;
+            if (airport == null) return false;
 
             void PlaceLabel(Road r, double d, List<Point> labels)
             {
@@ -663,9 +662,9 @@ namespace OSM2Airport
                     points[k] = r.PointDownRoad(candidates[k], 0);
                     Pos p = new Pos() { x = points[k].X, z = points[k].Y };
                     bool onRunway = false;
-                    foreach (Road t in airport.roads.Where((Road o) => { return o.type == 2; }))
+                    foreach (Road t in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Runway; }))
                     {
-                        // Positions on any runway (type 2) are skipped. If every candidate lies on
+                        // Positions on any runway are skipped. If every candidate lies on
                         // a runway, no label is placed.
                         if (t.PointOnRoad(p, -1)) onRunway = true;
                     }
@@ -690,17 +689,17 @@ namespace OSM2Airport
             try
             {
                 refreshing = true;
-                Title = "Airport Diagram - " + ap.ICAO;
+                Title = "Airport Diagram - " + airport.ICAO;
                 // The bounds start at 0, so the world origin is always included in the extent.
                 double minX = 0, minZ = 0, maxX = 0, maxZ = 0;
-                foreach (Road rr in ap.roads)
+                foreach (Road road in airport.roads)
                 {
-                    foreach (Knot kk in rr.knots)
+                    foreach (Knot knot in road.knots)
                     {
-                        if (kk.pos.x < minX) minX = (double)kk.pos.x;
-                        if (kk.pos.x > maxX) maxX = (double)kk.pos.x;
-                        if (kk.pos.z < minZ) minZ = (double)kk.pos.z;
-                        if (kk.pos.z > maxZ) maxZ = (double)kk.pos.z;
+                        if (knot.pos.x < minX) minX = knot.pos.x;
+                        if (knot.pos.x > maxX) maxX = knot.pos.x;
+                        if (knot.pos.z < minZ) minZ = knot.pos.z;
+                        if (knot.pos.z > maxZ) maxZ = knot.pos.z;
                     }
                 }
                 // A 200 m margin is added on every side.
@@ -752,20 +751,20 @@ namespace OSM2Airport
                         HorizontalAlignment = HorizontalAlignment.Left,
                         VerticalAlignment = VerticalAlignment.Top
                     });
-                    foreach (var w1 in osm.Ways.Keys
+                    foreach (var coastline in osm.Ways.Keys
                         .Where((o) => osm.Ways[o].tags != null && osm.Ways[o].tags.ContainsKey("natural") && osm.Ways[o].tags["natural"] == "coastline")
                         .Select((o) => osm.Ways[o])
                         .ToList())
                     {
-                        Polyline pl1 = new Polyline() { Stroke = Brushes.Black, StrokeThickness = 1 };
-                        foreach (ulong w2 in w1.nodes)
+                        Polyline polyline = new Polyline() { Stroke = Brushes.Black, StrokeThickness = 1 };
+                        foreach (ulong node in coastline.nodes)
                         {
                             // Missing node ids would throw on the indexer. Only null entries are
                             // skipped.
-                            var pos = osm.Nodes[w2]?.pos;
-                            if (pos != null) pl1.Points.Add(new Point(shiftX + pos.x, shiftY - pos.z));
+                            var pos = osm.Nodes[node]?.pos;
+                            if (pos != null) polyline.Points.Add(new Point(shiftX + pos.x, shiftY - pos.z));
                         }
-                        C.Children.Add(pl1);
+                        C.Children.Add(polyline);
                     }
                 }
                 else
@@ -798,10 +797,10 @@ namespace OSM2Airport
                         {
                             foreach (Knot k in r.knots)
                             {
-                                xmin = Math.Min((double)k.pos.x, xmin);
-                                xmax = Math.Max((double)k.pos.x, xmax);
-                                zmin = Math.Min((double)k.pos.z, zmin);
-                                zmax = Math.Max((double)k.pos.z, zmax);
+                                xmin = Math.Min(k.pos.x, xmin);
+                                xmax = Math.Max(k.pos.x, xmax);
+                                zmin = Math.Min(k.pos.z, zmin);
+                                zmax = Math.Max(k.pos.z, zmax);
                             }
                         }
                     }
@@ -817,20 +816,20 @@ namespace OSM2Airport
                     C.Children.Add(MakePolygon(r, Colors.SeaGreen, Colors.Green));
 
                 // Airport
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 5; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.CarRoad; }))
                     C.Children.Add(MakeRoad(r,
-                        BackgroundMode ? Color.FromRgb(240, 250, 250) : Color.FromRgb(240, 250, 250),
-                        BackgroundMode ? Color.FromRgb(180, 180, 180) : Color.FromRgb(180, 180, 180)));
+                        Color.FromRgb(240, 250, 250),
+                        Color.FromRgb(180, 180, 180)));
 
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 1; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Gate; }))
                     C.Children.Add(MakeRoad(r,
-                        BackgroundMode ? Color.FromRgb(192, 192, 192) : Color.FromRgb(192, 192, 192),
+                        Color.FromRgb(192, 192, 192),
                         Color.FromRgb(180, 180, 180)));
 
                 // Longer taxiways are drawn first, so shorter ones are painted over them.
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 0; }).OrderBy((o) => { return -o.length; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Taxiway; }).OrderBy((o) => { return -o.length; }))
                     C.Children.Add(MakeRoad(r,
-                        BackgroundMode ? Color.FromRgb(164, 160, 163) : Color.FromRgb(164, 160, 163),
+                        Color.FromRgb(164, 160, 163),
                         Color.FromRgb(160, 160, 160)));
 
                 foreach (Runway r in airport.Runways)
@@ -840,11 +839,11 @@ namespace OSM2Airport
                     C.Children.Add(MarkRunway(r));
 
                 // Centerline
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type < 2; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType < Road.RoadTypes.Runway; }))
                     C.Children.Add(MakeCenterline(r));
 
                 // ACTUAL ROAD BEGIN
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type < 3; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType < Road.RoadTypes.Guideline; }))
                 {
                     // Small dots mark the knots that have connections. A white dot is a connection
                     // to a road with the same name, and a blue dot is any other connection.
@@ -862,14 +861,14 @@ namespace OSM2Airport
                 List<Point> labels = new List<Point>();
 
                 // Gates
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 0; }).OrderBy((o) => -o.length))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Taxiway; }).OrderBy((o) => -o.length))
                 {
                     // Lines
                     for (int i = 1; i < r.knots.Count; i++)
                     {
                         if (!(r.knots[i].gatetype > 0)) continue;
                         double a1 = r.knots[i - 1].angle_out, a2 = r.knots[i].angle_out;
-                        double turn = calcturn(a2 - a1);
+                        double turn = WrapTurn(a2 - a1);
                         double a3 = a1 + turn / 2;
                         var (x1, z1) = NextLine(r.knots[i].pos.x, r.knots[i].pos.z, a3 + Math.PI / 2, 2 + r.width / 2);
                         var (x2, z2) = NextLine(r.knots[i].pos.x, r.knots[i].pos.z, a3 - Math.PI / 2, 2 + r.width / 2);
@@ -894,7 +893,7 @@ namespace OSM2Airport
                 }
 
                 // Gate numbers
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 1; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Gate; }))
                 {
                     double maxDist = 0;
                     int maxIdx = 0;
@@ -953,7 +952,7 @@ namespace OSM2Airport
                 // TERMINALS LABELS END
 
                 // ROAD LABELS BEGIN
-                foreach (Road r in airport.roads.Where((Road o) => { return o.type == 0 && o.sayname != "INVALID!" && o.name != null && o.name.Length < 4; }).OrderBy((o) => { return -o.length; }))
+                foreach (Road r in airport.roads.Where((Road o) => { return o.RoadType == Road.RoadTypes.Taxiway && o.sayname != "INVALID!" && o.name != null && o.name.Length < 4; }).OrderBy((o) => { return -o.length; }))
                 {
                     if (r.length < 200) PlaceLabel(r, 0.40 * r.length, labels);
                     else if (r.length < 800) { PlaceLabel(r, 0.30 * r.length, labels); PlaceLabel(r, 0.70 * r.length, labels); }
@@ -988,26 +987,26 @@ namespace OSM2Airport
         private void CreateBitmapFromCanvas(string filename)
         {
             if (C == null) return;
-            var he = C.RenderTransform;
+            var transform = C.RenderTransform;
             try
             {
                 // The pan and zoom transform is removed, so the bitmap holds the whole diagram at
                 // 1 unit per pixel. It is restored after the save, or after a failed one.
                 C.RenderTransform = null;
-                var xx = new Size(ExtentX, ExtentZ);
-                C.Arrange(new Rect(xx));
-                RenderTargetBitmap bmpCopied = new RenderTargetBitmap((int)xx.Width, (int)xx.Height, 96, 96, PixelFormats.Pbgra32);
+                var size = new Size(ExtentX, ExtentZ);
+                C.Arrange(new Rect(size));
+                RenderTargetBitmap bmpCopied = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96, 96, PixelFormats.Pbgra32);
                 bmpCopied.Render(C);
                 PngBitmapEncoder pngImage = new PngBitmapEncoder();
                 pngImage.Frames.Add(BitmapFrame.Create(bmpCopied));
                 using FileStream fs = File.Create(filename);
                 pngImage.Save(fs);
                 fs.Close();
-                C.RenderTransform = he;
+                C.RenderTransform = transform;
             }
             catch (Exception ex)
             {
-                C.RenderTransform = he;
+                C.RenderTransform = transform;
                 MessageBox.Show(ex.Message);
             }
         }
@@ -1025,7 +1024,7 @@ namespace OSM2Airport
         {
             // The turn is wrapped into (-π, π] so that a heading crossing ±π is not read as an
             // almost full rotation.
-            var turn = calcturn(a2 - a1);
+            var turn = WrapTurn(a2 - a1);
 
             // The offset is half-way between the incoming and outgoing headings, on the side
             // chosen by the sign of r. This puts the corner on the road edge rather than on the
