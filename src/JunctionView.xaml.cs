@@ -36,7 +36,7 @@ namespace OSM2Airport
             public Vector2? dest { get; set; }
         }
 
-        private (int i, int factor)? selection;
+        private (int i, int point)? selection;
         private List<LocalRoad> localRoads = new List<LocalRoad>();
 
         public JunctionView()
@@ -271,12 +271,12 @@ namespace OSM2Airport
                                     index = 1;
                                 }
                                 // A 0.1-unit step from the pivot toward the chosen neighbour;
-                                // clone is that step turned a quarter turn, so the two points sit
+                                // normal is that step turned a quarter turn, so the two points sit
                                 // on either side of the line. With d = 2 the step is 1/20 of the
                                 // full offset.
                                 var move = (pivot - t) * (0.1 / d);
-                                var clone = new Vector2(move.Y, -move.X);
-                                Junction.Modifications.Add(new Junction.Modification(Junction.Neighbors.Values.ElementAt(index).Road, Junction.Node, pivot - move + clone, pivot + move - clone));
+                                var normal = new Vector2(move.Y, -move.X);
+                                Junction.Modifications.Add(new Junction.Modification(Junction.Neighbors.Values.ElementAt(index).Road, Junction.Node, pivot - move + normal, pivot + move - normal));
                                 // ElementAt(1 - index) is the other of the two neighbours; valid
                                 // only because this branch has exactly two.
                                 Junction.Modifications.Add(new Junction.Modification(Junction.Neighbors.Values.ElementAt(1 - index).Road, Junction.Node, pivot - move));
@@ -419,7 +419,7 @@ namespace OSM2Airport
             }
             else
             {
-                // 0 selects the pivot point and 1 the extension point, matching the factor switch
+                // 0 selects the pivot point and 1 the extension point, matching the point switch
                 // in D_MouseDown.
                 var idx = element.Name.StartsWith("pivot_") ? 0 : 1;
                 var target = idx == 0 ? localRoads[ind].pivot : localRoads[ind].extend;
@@ -449,13 +449,12 @@ namespace OSM2Airport
                 var offset = pivot + (vc - new Vector2(150, 150)).FlipY() * 0.02;
 
                 var local = localRoads[selection!.Value.i];
-                var factor = selection!.Value.factor;
 
                 var o = Junction?.Modifications.Where(o => o.Road == local.roadid).FirstOrDefault();
                 if (o != null)
                     Junction?.Modifications.Remove(o);
 
-                switch (factor)
+                switch (selection!.Value.point)
                 {
                     case 0:
                         if (local.extend == null)
