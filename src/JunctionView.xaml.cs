@@ -457,10 +457,7 @@ namespace OSM2Airport
                 switch (selection!.Value.point)
                 {
                     case 0:
-                        if (local.extend == null)
-                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset));
-                        else
-                            Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset, local.extend));
+                        Junction?.Modifications.Add(new(local.roadid, Junction.Node, offset, local.extend));
                         break;
                     case 1:
                         // An extension point can be placed only on a road that already has one; the
